@@ -103,7 +103,7 @@ namespace DormeZo {
                 throw new InvalidDataException("업데이트 역할, 버전 또는 유효 기간 오류");
             return release;
         }
-        static void NoLinks(string path)
+        internal static void NoLinks(string path)
         {
             // Walks from the full path up to the root. Any existing component that is a reparse
             // point (symlink or junction) aborts the operation, so cached files cannot be
@@ -299,7 +299,7 @@ namespace DormeZo {
             // window gets Exit=true instead of running a parallel check.
             Mutex mutex = new Mutex(false, "Local\\DORMEZO_" +
                 (Role=="agent"?"Agent":"Customer") + "_Update_" +
-                WindowsIdentity.GetCurrent().User.Value);
+                Data.UserSid());
             bool locked = false;
             try
             {

@@ -60,7 +60,7 @@ namespace DormeZo {
     /// Walks from the path up to its drive root and then down its whole tree, throwing on any
     /// reparse point, so deletes and moves cannot follow a link out of the tree.
     /// </summary>
-    static void NoLinks(string path, bool recursive) {
+    internal static void NoLinks(string path, bool recursive) {
       string full = Path.GetFullPath(path); string cursor = full;
       while (!string.IsNullOrEmpty(cursor)) {
         if ((File.Exists(cursor) || Directory.Exists(cursor)) && (File.GetAttributes(cursor) & FileAttributes.ReparsePoint) != 0)

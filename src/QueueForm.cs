@@ -181,7 +181,7 @@ namespace DormeZo {
 		private async Task InstallTemporary() {
 			var state=new ServiceState {
 				Ticket=ticket, Token=customerToken, Secret=secret,
-				OwnerSid=WindowsIdentity.GetCurrent().User.Value,
+				OwnerSid=Data.UserSid(),
 				RunId=Guid.NewGuid().ToString("N")
 			};
 			if(InstalledSupport.Available) {

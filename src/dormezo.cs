@@ -241,7 +241,7 @@ public sealed class QueueEngine : IDisposable {
         if (!customer && !System.Text.RegularExpressions.Regex.IsMatch(peer ?? "", "^\\d{6,16}$")) throw new IOException("잘못된 고객 연결 정보");
         if (!System.Text.RegularExpressions.Regex.IsMatch(secret ?? "", "^S[A-Za-z0-9_-]{43}$")) throw new IOException("잘못된 상담 접속 정보");
         // 같은 Windows 세션 전체에서 하나의 DORMEZO 프로필만 점유한다.
-        mutex = new Mutex(false, "Local\\DORMEZO_Profile_" + WindowsIdentity.GetCurrent().User.Value);
+        mutex = new Mutex(false, "Local\\DORMEZO_Profile_" + Data.UserSid());
         // An abandoned mutex still grants ownership to this thread, so it counts as held rather
         // than as a conflict.
         try { held = mutex.WaitOne(0); } catch (AbandonedMutexException) { held = true; }
