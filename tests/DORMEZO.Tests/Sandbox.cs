@@ -49,6 +49,7 @@ public sealed class ServerFixture : IDisposable {
     readonly Process server;
     public ServerFixture() {
         Sandbox.Init();
+        try { using (new TcpClient("127.0.0.1", 47443)) throw new InvalidOperationException("port 47443 is taken: stop the queue stand-in that runs there"); } catch (SocketException) { }
         string dll = Path.Combine(Sandbox.Repo, "stubs", "queue-server", "bin", "Debug", "net10.0", "QueueServer.dll");
         server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --Port 47443 --AgentPassword " + Password + " --Release \"" + Sandbox.Exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
         server.OutputDataReceived += delegate { }; server.BeginOutputReadLine();
