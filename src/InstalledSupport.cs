@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -38,6 +40,25 @@ namespace DormeZo {
       return Path.Combine(Root, "Jobs", id + suffix);
     }
     public static void NoLinks(string path) { ClientUpdates.NoLinks(path); }
+    /// <summary>
+    /// The access of the broker's and the coordinator's pipes: SYSTEM and interactive users only.
+    /// The DACL is protected and inherits nothing, so only the rules below apply. Network logons
+    /// are denied even if they also carry the interactive SID.
+    /// </summary>
+    public static PipeSecurity InteractivePipe() {
+      var ps = new PipeSecurity(); ps.SetAccessRuleProtection(true, false);
+      ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.ReadWrite, AccessControlType.Deny));
+      ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+      ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+      return ps;
+    }
+    /// <summary>
+    /// The SID of the connected client, read by impersonating it; null when it has none.
+    /// </summary>
+    public static string ClientSid(NamedPipeServerStream pipe) {
+      string sid = null; pipe.RunAsClient(delegate { using (var id = WindowsIdentity.GetCurrent(true)) if (id != null && id.User != null) sid = id.User.Value; });
+      return sid;
+    }
 
     /// <summary>
     /// A frame is a 4-byte little-endian length and that many bytes of UTF-8; one that is too
@@ -70,12 +91,9 @@ namespace DormeZo {
     /// Known actions only; START carries a complete consultation, the others carry nothing.
     /// </summary>
     public static void Validate(InstalledRequest request, string sid) {
-      Guid run;
       if (request == null || string.IsNullOrEmpty(sid)) throw new IOException("Invalid caller");
       if (request.Action == "START") {
-        var s = request.State;
-        if (s == null || s.Ticket == null || !Regex.IsMatch(s.Ticket.id ?? "", "^[a-f0-9]{32}$") || string.IsNullOrEmpty(s.Token) ||
-            !Regex.IsMatch(s.Secret ?? "", "^S[A-Za-z0-9_-]{43}$") || !Guid.TryParseExact(s.RunId, "N", out run))
+        if (!ConsultationInstall.WellFormed(request.State) || !Regex.IsMatch(request.State.Secret ?? "", "^S[A-Za-z0-9_-]{43}$"))
           throw new IOException("Invalid consultation state");
       } else if (request.Action != "PING" && request.Action != "PREPARE" && request.Action != "REPAIR") throw new IOException("Unknown action");
       else if (request.State != null) throw new IOException("Unexpected state");

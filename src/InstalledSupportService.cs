@@ -53,12 +53,7 @@ namespace DormeZo
             {
                 try
                 {
-                    // The DACL is protected and inherits nothing, so only the rules below apply.
-                    // Network logons are denied even if they also carry the interactive SID.
-                    var ps = new PipeSecurity(); ps.SetAccessRuleProtection(true, false);
-                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Deny));
-                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+                    var ps = InstalledSupport.InteractivePipe();
                     // A single server instance means one client at a time; the pipe is rebuilt for
                     // every connection.
                     using (var pipe = new NamedPipeServerStream("DORMEZO_Installed_v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, ps))
@@ -76,7 +71,7 @@ namespace DormeZo
                             InstalledRequest request = Data.Json.Deserialize<InstalledRequest>(InstalledSupport.ReadFrame(pipe, 5000));
                             // The owner SID comes from impersonating the caller, never from the
                             // request body. It replaces any OwnerSid the caller sent.
-                            string sid = null; pipe.RunAsClient(delegate { using (var id = WindowsIdentity.GetCurrent(true)) if (id != null && id.User != null) sid = id.User.Value; });
+                            string sid = InstalledSupport.ClientSid(pipe);
                             InstalledSupport.Validate(request, sid); request.OwnerSid = sid;
                             reply = request.Action == "PING" ? new InstalledReply { Ok = true } : RunWorker(request);
                         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.ServiceProcess;
-using System.Text;
 using System.Windows.Forms;
 
 namespace DormeZo {

@@ -45,14 +45,20 @@ app.MapPost("/v1/agent/requests/{id}/{action}", (string id, string action, HttpR
     Run(() => queue.Agent(id, action, Bearer(r), r.Headers["X-DB-Claim"])));
 
 // The update feed: a notice signed with the test key for the release exe given in the settings.
-app.MapGet("/updates/customer.json", () => {
+// The file is read on each request, so a release swapped on disk is served at once.
+(byte[] file, string version, string hash)? Release() {
     var release = builder.Configuration["Release"];
-    if (string.IsNullOrEmpty(release) || !File.Exists(release)) return Error(404, "배포된 업데이트가 없습니다.");
+    if (string.IsNullOrEmpty(release) || !File.Exists(release)) return null;
     byte[] file = File.ReadAllBytes(release);
-    string hash = Convert.ToHexStringLower(SHA256.HashData(file));
+    return (file, FileVersionInfo.GetVersionInfo(release).FileVersion, Convert.ToHexStringLower(SHA256.HashData(file)));
+}
+app.MapGet("/updates/customer.json", () => {
+    var release = Release();
+    if (release == null) return Error(404, "배포된 업데이트가 없습니다.");
+    var (file, version, hash) = release.Value;
     long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
     var payload = JsonSerializer.SerializeToUtf8Bytes(new {
-        product = "DORMEZO", role = "customer", platform = "windows-x64", version = FileVersionInfo.GetVersionInfo(release).FileVersion,
+        product = "DORMEZO", role = "customer", platform = "windows-x64", version,
         sha256 = hash, sourceSha256 = hash, length = file.LongLength, sourceLength = file.LongLength,
         published = now, expires = now + 30L * 24 * 60 * 60 * 1000 });
     using var rsa = RSA.Create();
@@ -61,11 +67,10 @@ app.MapGet("/updates/customer.json", () => {
     return Results.Json(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(signature) });
 });
 app.MapGet("/updates/customer/{version}/{sha256}/DORMEZO_Customer.exe", (string version, string sha256) => {
-    var release = builder.Configuration["Release"];
-    if (string.IsNullOrEmpty(release) || !File.Exists(release)) return Error(404, "배포된 업데이트가 없습니다.");
-    byte[] file = File.ReadAllBytes(release);
-    if (version != FileVersionInfo.GetVersionInfo(release).FileVersion || sha256 != Convert.ToHexStringLower(SHA256.HashData(file)))
-        return Error(404, "요청한 업데이트 파일이 없습니다.");
+    var release = Release();
+    if (release == null) return Error(404, "배포된 업데이트가 없습니다.");
+    var (file, current, hash) = release.Value;
+    if (version != current || sha256 != hash) return Error(404, "요청한 업데이트 파일이 없습니다.");
     Console.WriteLine($"release {version} fetched ({file.Length} bytes)");
     return Results.Bytes(file, "application/octet-stream");
 });
