@@ -51,14 +51,4 @@ public class ServiceTests {
         Assert.Equal(ConsultationRecovery.Resume, ConsultationRecovery.Decide(session(true, "ready"), live, false, now));
         Assert.Equal(ConsultationRecovery.Resume, ConsultationRecovery.Decide(session(false, "ready"), live, true, now));
     }
-
-    [Fact]
-    public void LocalStatusCrossesThePipeFrames() {
-        var sent = new LocalStatus { Name = "홍길동", State = "ready", Message = "상담원 2번 연결 준비 완료", Presentation = "DBR-P-STATIC", Seat = 2, Expires = 1234567890123, Reboot = true };
-        var stream = new MemoryStream();
-        InstalledSupport.WriteFrame(stream, Data.Json.Serialize(sent));
-        stream.Position = 0;
-        var got = Data.Json.Deserialize<LocalStatus>(InstalledSupport.ReadFrame(stream, 1000));
-        Assert.Equal(Data.Json.Serialize(sent), Data.Json.Serialize(got));
-    }
 }

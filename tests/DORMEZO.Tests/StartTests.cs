@@ -84,4 +84,30 @@ public class StartTests {
         File.WriteAllBytes(template, damaged.ToArray());
         Assert.Throws<InvalidDataException>(() => TrailerLength(template));
     }
+
+    [Fact]
+    public void PreviewPaintsTheNoticeAndCompletionClosesItself() {
+        using (var preview = PrivacyPresentation.Preview()) {
+            var canvas = (PrivacyCanvas)preview.Controls[0];
+            using (var shot = new Bitmap(canvas.Width, canvas.Height)) {
+                canvas.DrawToBitmap(shot, new Rectangle(Point.Empty, canvas.Size));
+                Assert.Equal(1, canvas.PaintCount);
+                Assert.Equal(VisualTheme.Page.ToArgb(), shot.GetPixel(2, 2).ToArgb());
+                // The heading band of the white panel holds dark text.
+                int y = canvas.Height * 420 / 780, ink = 0;
+                for (int x = 0; x < canvas.Width; x++) if (shot.GetPixel(x, y).GetBrightness() < 0.5f) ink++;
+                Assert.True(ink > 10, "no notice text on the canvas");
+            }
+        }
+        var form = new CompletionForm();
+        bool stuck = false;
+        var watchdog = new Timer { Interval = 15000 };
+        watchdog.Tick += delegate { stuck = true; form.Close(); };
+        form.Shown += delegate { watchdog.Start(); };
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        Application.Run(form);
+        watchdog.Dispose();
+        Assert.False(stuck, "the completion window did not close itself");
+        Assert.InRange(clock.Elapsed.TotalSeconds, 4, 8);
+    }
 }

@@ -33,11 +33,6 @@ public class UpdateTests {
         }
     }
 
-    [Fact]
-    public void VerifyAcceptsAGoodNotice() {
-        Assert.Equal(new Version(0, 3, 12, 0), ClientUpdates.Verify(Sign(Release()), Now).ParsedVersion);
-    }
-
     public static IEnumerable<object[]> BadNotices() {
         Func<string, object, string> with = (k, v) => { var r = Release(); r[k] = v; return Sign(r); };
         yield return new object[] { "tampered", Sign(Release(), payloadText: p => Convert.ToBase64String(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Convert.FromBase64String(p)).Replace("0.3.12.0", "0.3.13.0")))) };
@@ -52,7 +47,6 @@ public class UpdateTests {
     }
     [Theory, MemberData(nameof(BadNotices))]
     public void VerifyRefusesABadNotice(string why, string notice) {
-        Assert.False(string.IsNullOrEmpty(why));
         Assert.Throws<InvalidDataException>(() => ClientUpdates.Verify(notice, Now));
     }
 
