@@ -186,7 +186,9 @@ namespace DormeZo {
 			};
 			if(InstalledSupport.Available) {
 				status.Text="설치된 지원 기능을 확인하고 이번 상담을 준비합니다.";
-				await Task.Run(()=>InstalledSupport.Call("START",state));
+				// A non-zero code from the installed helper is a failed start, as a non-zero exit
+				// from the elevated installer is below.
+				if(await Task.Run(()=>InstalledSupport.Call("START",state))!=0) throw new IOException("임시 지원 서비스 설치가 완료되지 않았습니다.");
 				serviceMode=true; supportStarted=true; return;
 			}
 			string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DORMEZO","Pending");
