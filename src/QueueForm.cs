@@ -112,7 +112,7 @@ namespace DormeZo {
 			try {
 				int result=-1; LocalStatus local=null;
 				if(ConsultationRecovery.KnownCoordinator())
-					try { local=await Task.Run(()=>ConsultationInstall.Talk("STATUS")); if(local.Expires>QueueApi.Now && (local.State=="ready"||local.State=="rebooting"||local.State=="starting")) result=20; } catch {}
+					try { local=await Task.Run(()=>ConsultationInstall.Talk("STATUS")); if(local.Expires>QueueApi.Now && (local.State=="ready"||local.State=="rebooting"||local.State=="starting")) result=ConsultationRecovery.Resume; } catch {}
 				// Preparation runs through the installed helper when present, otherwise through an
 				// elevated copy of this executable; the exit code is the result either way.
 				if(result<0 && InstalledSupport.Available)
@@ -121,20 +121,20 @@ namespace DormeZo {
 					var p=new ProcessStartInfo(Application.ExecutablePath,"--prepare-session"){ UseShellExecute=true, Verb="runas"};
 					using(var process=Process.Start(p)) { await Task.Run(()=>process.WaitForExit()); result=process.ExitCode; }
 				}
-				if(result==0) {
+				if(result==ConsultationRecovery.Ready) {
 					DesktopBackground.Restore();
 					status.Text="이전 상담 정리 완료 · 이름을 입력하고 상담을 접수해 주세요.";
 					return true;
 				}
-				// Result 21 leads to the monitor only when the consultation service still exists;
+				// Waiting leads to the monitor only when the consultation service still exists;
 				// without it the user is told to retry later.
-				if(result==20 || (result==21 && ConsultationInstall.Exists("DORMEZO_Consultation"))) {
+				if(result==ConsultationRecovery.Resume || (result==ConsultationRecovery.Waiting && ConsultationInstall.Exists("DORMEZO_Consultation"))) {
 					// The queue form hides while the monitor runs modally and then closes for
 					// good, so returning false keeps Intake from filing a new ticket.
 					timer.Stop(); Hide(); using(var monitor=new MonitorForm()) monitor.ShowDialog(); closing=true; Close();
 					return false;
 				}
-				status.Text=result==21?"서버 확인을 기다리고 있습니다. 재부팅 상담 기록은 보존했습니다. 잠시 후 다시 확인해 주세요.":"이전 상담 확인을 완료하지 못했습니다. 표시된 안내를 상담원에게 알려주세요.";
+				status.Text=result==ConsultationRecovery.Waiting?"서버 확인을 기다리고 있습니다. 재부팅 상담 기록은 보존했습니다. 잠시 후 다시 확인해 주세요.":"이전 상담 확인을 완료하지 못했습니다. 표시된 안내를 상담원에게 알려주세요.";
 				return false;
 			} catch(Win32Exception e) { status.Text=e.NativeErrorCode==1223?"관리자 승인이 취소됐습니다. 접수 시 이전 상태를 다시 확인합니다.":e.Message; return false; }
 			catch(Exception e) { status.Text=e.Message; return false; }
