@@ -39,7 +39,7 @@ namespace DormeZo {
 			Controls.Add(header);
 			seats.SetBounds(25,115,255,420); seats.FlowDirection=FlowDirection.TopDown; seats.WrapContents=false; Controls.Add(seats);
 			foreach(var s in b.Seats.Where(s=>s.Number<=4)) {
-				var button=Ui.Button(s.Number+"번  "+s.Name,new Rectangle(0,0,245,76),false); button.Margin=new Padding(0,0,0,12); button.Tag=s; button.Click+=(_,__)=>Choose((Seat)((Button)_).Tag); seats.Controls.Add(button);
+				var button=Ui.Button(s.Number+"번  "+s.Name,new Rectangle(0,0,245,76),false); button.Margin=new Padding(0,0,0,12); button.Tag=s; button.Click+=(sender,__)=>Choose((Seat)((Button)sender).Tag); seats.Controls.Add(button);
 			}
 			var note=new Label { Text=customer?"안내받은 번호를 선택해 주세요.\n상담원이 수락하기 전에는\n고객 PC를 제어할 수 없습니다.":"담당 번호의 접수를 받습니다.\n최소화해도 알림이 옵니다.", Bounds=new Rectangle(28,540,250,customer?92:52), Font=new Font("맑은 고딕",9F), ForeColor=VisualTheme.Muted };
 			Controls.Add(note);
@@ -221,14 +221,14 @@ namespace DormeZo {
 						// because the service may finish cleanup while the status request is in
 						// flight.
 						if(EndProgress.Cleaned()) { FinishLocal(); return; }
-						Ticket tiny=null;
+						Ticket remote=null;
 						// Only network failures are swallowed here so local service status is
 						// still read when the server is unreachable.
-						try { tiny=await api.Async<Ticket>(CustomerPath("status"),customerToken,new { }); } catch(IOException) { }
+						try { remote=await api.Async<Ticket>(CustomerPath("status"),customerToken,new { }); } catch(IOException) { }
 						if(ending) return;
-						if(tiny!=null && tiny.state=="ready") supportStarted=true;
+						if(remote!=null && remote.state=="ready") supportStarted=true;
 						if(EndProgress.Cleaned()) { FinishLocal(); return; }
-						bool cleaned=tiny!=null && tiny.Ended;
+						bool cleaned=remote!=null && remote.Ended;
 						try {
 							var local=await Task.Run(()=>ConsultationInstall.Talk("STATUS"));
 							// An unreachable local service is treated as ending without a cleanup
