@@ -29,11 +29,11 @@ namespace DormeZo {
 			privacy=new CheckBox(); reboot=new CheckBox(); queue=new ListBox(); timer=new Timer();
 			progress=new EndProgress();
 			brand=b; Text="DORMEZO · "+(customer?"고객 지원 접수":"상담원 대기 목록"); Icon=VisualTheme.AppIcon; ClientSize=new Size(1000,740); MinimumSize=Size;
-			Font=new Font("맑은 고딕",10F); ForeColor=Ui.Ink; BackColor=VisualTheme.Page;
+			Font=new Font("맑은 고딕",10F); ForeColor=VisualTheme.Ink; BackColor=VisualTheme.Page;
 			StartPosition=FormStartPosition.CenterScreen; AutoScaleMode=AutoScaleMode.Dpi;
 			var header=new Panel { Bounds=new Rectangle(0,0,1000,92), BackColor=Color.White };
 			header.Controls.Add(new PictureBox { Image=VisualTheme.Symbol, Bounds=new Rectangle(26,10,68,68), SizeMode=PictureBoxSizeMode.Zoom });
-			header.Controls.Add(new Label { Text="DORMEZO", Bounds=new Rectangle(106,9,440,44), Font=new Font("Segoe UI",25F,FontStyle.Bold), ForeColor=Ui.Ink });
+			header.Controls.Add(new Label { Text="DORMEZO", Bounds=new Rectangle(106,9,440,44), Font=new Font("Segoe UI",25F,FontStyle.Bold), ForeColor=VisualTheme.Ink });
 			header.Controls.Add(new Label { Text=customer?"이름 입력 → 상담원 선택 → 동의하고 접수":"담당 번호로 로그인하면 새 접수 알림을 받을 수 있습니다", Bounds=new Rectangle(109,57,665,26), ForeColor=VisualTheme.Muted });
 			header.Controls.Add(new PictureBox { Image=VisualTheme.Wordmark, Bounds=new Rectangle(772,15,202,62), SizeMode=PictureBoxSizeMode.Zoom });
 			Controls.Add(header);
@@ -102,7 +102,7 @@ namespace DormeZo {
 		private void Choose(Seat seat) {
 			if(ticket!=null || login!=null) return; selected=seat; title.Text=seat.Name; greeting.Text=seat.Greeting.Replace("원격지원 시작 후 표시되는 고객 ID를 전화 또는 메신저로 알려주세요.","이름을 입력하고 접수하면 담당 상담원에게 전달됩니다.");
 			if(logo.Image!=null) logo.Image.Dispose(); logo.Image=Branding.Picture(seat);
-			foreach(Button b in seats.Controls) { bool s=((Seat)b.Tag).Number==seat.Number; b.BackColor=s?Ui.Blue:Color.White; b.ForeColor=s?Color.White:Ui.Ink; }
+			foreach(Button b in seats.Controls) { bool s=((Seat)b.Tag).Number==seat.Number; b.BackColor=s?VisualTheme.Accent:Color.White; b.ForeColor=s?Color.White:VisualTheme.Ink; }
 		}
 		private sealed class QueueRow { public Ticket Ticket; public string Display { get { return Ticket.name+" 님이 상담원 "+Ticket.seat+"번을 기다리고 있습니다."; } } }
 		private async Task<bool> PreparePrevious() {
