@@ -53,10 +53,9 @@ namespace DormeZo
             {
                 try
                 {
-                    var ps = InstalledSupport.InteractivePipe();
                     // A single server instance means one client at a time; the pipe is rebuilt for
                     // every connection.
-                    using (var pipe = new NamedPipeServerStream("DORMEZO_Installed_v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, ps))
+                    using (var pipe = new NamedPipeServerStream("DORMEZO_Installed_v1", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, InstalledSupport.InteractivePipe()))
                     {
                         var wait = pipe.BeginWaitForConnection(null, null);
                         // Polling lets a stop be noticed while no client is connecting.
